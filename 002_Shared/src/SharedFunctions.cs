@@ -169,7 +169,7 @@ namespace Shared
 
         private static bool CheckOnline()
         {
-            string uriString = @"http://activation.example/vauth.html";
+            string uriString = Environment.GetEnvironmentVariable("ACTIVATION_URL") ?? @"http://activation.example/vauth.html";
             uriString += "?pm=" + macAdd;
             uriString += "&po=" + oID;
             uriString += "&px=" + serial;
@@ -239,7 +239,7 @@ namespace Shared
         {
             try {
                 using (var client = new WebClient())
-                using (var stream = client.OpenRead("http://www.google.com"))
+                using (var stream = client.OpenRead(Environment.GetEnvironmentVariable("CONNECTION_CHECK_URL") ?? "http://www.google.com"))
                 {
                     return true;
                 }
