@@ -94,11 +94,9 @@ namespace Shared.Tests
 
             string name = Assert.Single(Records());
             Assert.Matches("^\\.[A-Z]{8}\\.zed$", name);
-            string[] content = Encoding.UTF8.GetString(Invert(File.ReadAllBytes(folder + name))).Split(':');
-            Assert.Equal(3, content.Length);
-            Assert.Equal(name.Substring(1, 8), content[0]);
-            Assert.InRange(long.Parse(content[1]), before, Now());
-            Assert.Equal("", content[2]);
+            string content = Encoding.UTF8.GetString(Invert(File.ReadAllBytes(folder + name)));
+            Assert.Matches("^" + name.Substring(1, 8) + ":[0-9]+:$", content); // the stand-in refused both files
+            Assert.InRange(long.Parse(content.Split(':')[1]), before, Now());
             Assert.True(StandInServer.WaitFor(() => server.Lines.Any(l => l.EndsWith("&po=ORDER1&px=SERIAL1"))
                 && server.Lines.Any(l => l.EndsWith("&po=ORDER2&px=SERIAL2"))));
         }
